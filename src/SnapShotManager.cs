@@ -9,8 +9,6 @@ using PcapDotNet.Packets;
 using PcapDotNet.Packets.Ethernet;
 using PcapDotNet.Packets.IpV4;
 using PcapDotNet.Packets.Ip;
-using PcapDotNet.Packets.Icmp;
-using PcapDotNet.Packets.Arp;
 using PcapDotNet.Packets.Transport;
 
 using System.Threading.Tasks;

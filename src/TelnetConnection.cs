@@ -196,4 +196,24 @@ namespace BriroNia
             }
         }
     }
+
+    /// <summary>
+    /// Telnet command bytes (RFC 854) that ParseTelnet answers.
+    /// </summary>
+    enum Verbs
+    {
+        WILL = 251,
+        WONT = 252,
+        DO = 253,
+        DONT = 254,
+        IAC = 255
+    }
+
+    /// <summary>
+    /// Telnet options; only Suppress Go Ahead (RFC 858) is agreed to.
+    /// </summary>
+    enum Options
+    {
+        SGA = 3
+    }
 }
