@@ -158,7 +158,12 @@ namespace BriroNia
                 }
 
                 if (host_check && port_check)
-                    handler(packet);
+                {
+                    if (handler != null)
+                        handler(packet);
+                    else
+                        tgrepper.RecvQueue.Enqueue(packet);
+                }
 
 
             }

@@ -148,7 +148,7 @@ namespace UnitStandIn
                 req.source_port = p.Ethernet.IpV4.Udp.SourcePort;
                 req.payload = p.Ethernet.IpV4.Udp.Payload;
                 byte[] buf = req.payload.ToArray();
-                if (NetUtil.CheckHeader(buf, 0) && buf.Length >= 20 && buf[11] == 3)
+                if (buf.Length >= 20 && NetUtil.CheckHeader(buf, 0) && buf[11] == 3)
                 {
                     if (req.dest_ip.ToString() == Tx.Ip)
                     {
