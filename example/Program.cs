@@ -13,35 +13,18 @@ namespace BriroNia.Example
     /// for their lists and settings and prints what came back.
     /// Usage: Example.exe [interface] [local ip]   (defaults: lo 127.0.0.1; run as root)
     /// </summary>
-    class Program
+    public class Program
     {
         static int Main(string[] args)
         {
             string ifname = args.Length > 0 ? args[0] : "lo";
             string local_ip = args.Length > 1 ? args[1] : "127.0.0.1";
 
-            string local_mac = NetUtil.GetMacAddressString(ifname);
-            if (local_mac.Replace(":", "").Length == 0)
-            {
-                // lo has no hardware address: its frames carry zeros
-                local_mac = "00:00:00:00:00:00";
-            }
-            if (!PCapManager.InitPCapDevice(ifname, local_ip, local_mac))
+            if (!Open(ifname, local_ip))
             {
                 Console.WriteLine("no capture interface " + ifname);
                 return 1;
             }
-            PCapManager.PacketReceiverMain = new PacketReceiver((LivePacketDevice)PCapManager.PCapDevice, PCapManager.PCapComm);
-
-            PacketGrepper discovery = new PacketGrepper(p => APManager.ProcessDiscoveryPacket(p));
-            discovery.AddPortToFilter(APManager.QTX_LOCAL_PORT);
-            discovery.AddPortToFilter(APManager.QRX_LOCAL_PORT);
-            PacketGrepper settings = new PacketGrepper(p => APManager.ProcessSettingData(p));
-            settings.AddPortToFilter(APManager.QTX_SETTING_LOCAL_PORT);
-            settings.AddPortToFilter(APManager.QRX_SETTING_LOCAL_PORT);
-            PCapManager.PacketReceiverMain.AddGrepper(discovery);
-            PCapManager.PacketReceiverMain.AddGrepper(settings);
-            PCapManager.PacketReceiverMain.SetStartCapture(true);
             Thread.Sleep(1000);
 
             APManager.QueryTxList();
@@ -66,6 +49,36 @@ namespace BriroNia.Example
             PrintReceivers("256");
             APManager.gAVLock.ReleaseMutex();
             return 0;
+        }
+
+        /// <summary>
+        /// Opens the capture on the interface and starts the receive path: discovery replies go to
+        /// ProcessDiscoveryPacket, setting replies to ProcessSettingData.
+        /// </summary>
+        public static bool Open(string ifname, string local_ip)
+        {
+            string local_mac = NetUtil.GetMacAddressString(ifname);
+            if (local_mac.Replace(":", "").Length == 0)
+            {
+                // lo has no hardware address: its frames carry zeros
+                local_mac = "00:00:00:00:00:00";
+            }
+            if (!PCapManager.InitPCapDevice(ifname, local_ip, local_mac))
+            {
+                return false;
+            }
+            PCapManager.PacketReceiverMain = new PacketReceiver((LivePacketDevice)PCapManager.PCapDevice, PCapManager.PCapComm);
+
+            PacketGrepper discovery = new PacketGrepper(p => APManager.ProcessDiscoveryPacket(p));
+            discovery.AddPortToFilter(APManager.QTX_LOCAL_PORT);
+            discovery.AddPortToFilter(APManager.QRX_LOCAL_PORT);
+            PacketGrepper settings = new PacketGrepper(p => APManager.ProcessSettingData(p));
+            settings.AddPortToFilter(APManager.QTX_SETTING_LOCAL_PORT);
+            settings.AddPortToFilter(APManager.QRX_SETTING_LOCAL_PORT);
+            PCapManager.PacketReceiverMain.AddGrepper(discovery);
+            PCapManager.PacketReceiverMain.AddGrepper(settings);
+            PCapManager.PacketReceiverMain.SetStartCapture(true);
+            return true;
         }
 
         static void PrintReceivers(string group)

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using BriroNia;
-using PcapDotNet.Core;
 using PcapDotNet.Packets;
 using PcapDotNet.Packets.Ethernet;
 using PcapDotNet.Packets.IpV4;
@@ -15,7 +14,7 @@ using Xunit;
 namespace BriroNia.Tests
 {
     /// <summary>
-    /// The unit stand-in and the library's receive path on lo, joined as the example joins them.
+    /// The unit stand-in and the library's receive path on lo, opened by the example.
     /// </summary>
     static class Lan
     {
@@ -31,17 +30,7 @@ namespace BriroNia.Tests
                 }
                 Units = new StandIn("lo");
                 Units.Start();
-                Assert.True(PCapManager.InitPCapDevice("lo", "127.0.0.1", "00:00:00:00:00:00"));
-                PCapManager.PacketReceiverMain = new PacketReceiver((LivePacketDevice)PCapManager.PCapDevice, PCapManager.PCapComm);
-                PacketGrepper discovery = new PacketGrepper(p => APManager.ProcessDiscoveryPacket(p));
-                discovery.AddPortToFilter(APManager.QTX_LOCAL_PORT);
-                discovery.AddPortToFilter(APManager.QRX_LOCAL_PORT);
-                PacketGrepper settings = new PacketGrepper(p => APManager.ProcessSettingData(p));
-                settings.AddPortToFilter(APManager.QTX_SETTING_LOCAL_PORT);
-                settings.AddPortToFilter(APManager.QRX_SETTING_LOCAL_PORT);
-                PCapManager.PacketReceiverMain.AddGrepper(discovery);
-                PCapManager.PacketReceiverMain.AddGrepper(settings);
-                PCapManager.PacketReceiverMain.SetStartCapture(true);
+                Assert.True(BriroNia.Example.Program.Open("lo", "127.0.0.1"));
                 Thread.Sleep(600);
             }
         }

@@ -13,6 +13,16 @@ namespace BriroNia.Tests
     /// <summary>Jobs 1-5 and 13: the units over the capture, the stand-in playing them.</summary>
     public class UnitJobTests
     {
+        static AVInfo Rx()
+        {
+            Lan.Start();
+            AVInfo rx = new AVInfo(0);
+            rx.type_id = CNETICF.ID_RX;
+            rx.ip = Lan.Units.Rx.Ip;
+            rx.mac = Lan.Units.Rx.Mac;
+            return rx;
+        }
+
         [Fact]
         public void DiscoversTransmitterAndReceiverUnderIt()
         {
@@ -110,10 +120,7 @@ namespace BriroNia.Tests
         public void ConnectionMethodWritesOneFiveOrNineBytes()
         {
             Lan.Start();
-            AVInfo rx = new AVInfo(0);
-            rx.type_id = CNETICF.ID_RX;
-            rx.ip = Lan.Units.Rx.Ip;
-            rx.mac = Lan.Units.Rx.Mac;
+            AVInfo rx = Rx();
             byte[] mem = Lan.Units.Rx.Settings;
             for (int i = 0x1c8; i < 0x1d1; i++)
             {
@@ -155,10 +162,7 @@ namespace BriroNia.Tests
         public void RebootReachesTheUnit()
         {
             Lan.Start();
-            AVInfo rx = new AVInfo(0);
-            rx.type_id = CNETICF.ID_RX;
-            rx.ip = Lan.Units.Rx.Ip;
-            rx.mac = Lan.Units.Rx.Mac;
+            AVInfo rx = Rx();
             APManager.DoReboot(rx);
             Assert.True(Lan.Until(() => Lan.Printed(Lan.Units.Rx.Name + ": reboot")));
         }

@@ -113,59 +113,37 @@ namespace PcapDotNet.Packets
             _layers = layers;
         }
 
+        /// <summary>Builds an Ethernet / IPv4 / UDP frame around the payload layer's data.</summary>
         public Packet Build(DateTime timestamp)
         {
             EthernetLayer eth = _layers.OfType<EthernetLayer>().First();
-            IpV4Layer ip = _layers.OfType<IpV4Layer>().FirstOrDefault();
-            UdpLayer udp = _layers.OfType<UdpLayer>().FirstOrDefault();
+            IpV4Layer ip = _layers.OfType<IpV4Layer>().First();
+            UdpLayer udp = _layers.OfType<UdpLayer>().First();
             PayloadLayer payload = _layers.OfType<PayloadLayer>().FirstOrDefault();
-            byte[] data = payload == null ? new byte[0] : payload.Data.ToArray();
 
-            PacketDotNet.EthernetType etherType = (PacketDotNet.EthernetType)eth.EtherType;
-            if (eth.EtherType == EthernetType.None && ip != null)
-            {
-                etherType = PacketDotNet.EthernetType.IPv4;
-            }
+            PacketDotNet.EthernetType etherType = eth.EtherType == EthernetType.None ? PacketDotNet.EthernetType.IPv4 : (PacketDotNet.EthernetType)eth.EtherType;
             var ethPacket = new PacketDotNet.EthernetPacket(eth.Source.ToPhysicalAddress(), eth.Destination.ToPhysicalAddress(), etherType);
-            if (ip == null)
-            {
-                ethPacket.PayloadData = data;
-                return new Packet(ethPacket.Bytes);
-            }
-
             var ipPacket = new PacketDotNet.IPv4Packet(ip.Source.ToIPAddress(), ip.CurrentDestination.ToIPAddress());
             ipPacket.TimeToLive = ip.Ttl;
             ipPacket.TypeOfService = ip.TypeOfService;
             ipPacket.Id = ip.Identification;
             ipPacket.FragmentFlags = 0;
             ipPacket.FragmentOffset = 0;
+            ipPacket.Protocol = ip.Protocol.HasValue ? (PacketDotNet.ProtocolType)ip.Protocol.Value : PacketDotNet.ProtocolType.Udp;
+            var udpPacket = new PacketDotNet.UdpPacket(udp.SourcePort, udp.DestinationPort);
             ethPacket.PayloadPacket = ipPacket;
-            if (udp != null)
+            ipPacket.PayloadPacket = udpPacket;
+            udpPacket.PayloadData = payload == null ? new byte[0] : payload.Data.ToArray();
+            udpPacket.UpdateCalculatedValues();
+            ipPacket.UpdateCalculatedValues();
+
+            if (udp.Checksum.HasValue)
             {
-                var udpPacket = new PacketDotNet.UdpPacket(udp.SourcePort, udp.DestinationPort);
-                ipPacket.PayloadPacket = udpPacket;
-                udpPacket.PayloadData = data;
-                udpPacket.UpdateCalculatedValues();
-                ipPacket.Protocol = ip.Protocol.HasValue ? (PacketDotNet.ProtocolType)ip.Protocol.Value : PacketDotNet.ProtocolType.Udp;
-                ipPacket.UpdateCalculatedValues();
-                if (udp.Checksum.HasValue)
-                {
-                    udpPacket.Checksum = udp.Checksum.Value;
-                }
-                else if (udp.CalculateChecksumValue)
-                {
-                    udpPacket.UpdateUdpChecksum();
-                }
-                else
-                {
-                    udpPacket.Checksum = 0;
-                }
+                udpPacket.Checksum = udp.Checksum.Value;
             }
-            else
+            else if (udp.CalculateChecksumValue)
             {
-                ipPacket.PayloadData = data;
-                ipPacket.Protocol = (PacketDotNet.ProtocolType)ip.Protocol.GetValueOrDefault();
-                ipPacket.UpdateCalculatedValues();
+                udpPacket.UpdateUdpChecksum();
             }
             if (ip.HeaderChecksum.HasValue)
             {
