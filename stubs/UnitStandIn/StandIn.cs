@@ -64,6 +64,9 @@ namespace UnitStandIn
         readonly string _ifname;
         PacketCommunicator _comm;
         readonly Dictionary<string, int> _snapshotRuns = new Dictionary<string, int>();
+        int _lastSnapshotSeq = -1;
+        /// <summary>libgdiplus draws text with pango, which one thread at a time may use.</summary>
+        static readonly object RenderLock = new object();
 
         public StandIn(string ifname, string tx_ip = "127.0.0.2", string rx_ip = "127.0.0.3")
         {
@@ -150,8 +153,11 @@ namespace UnitStandIn
                 byte[] buf = req.payload.ToArray();
                 if (buf.Length >= 20 && NetUtil.CheckHeader(buf, 0) && buf[11] == 3)
                 {
-                    if (req.dest_ip.ToString() == Tx.Ip)
+                    // each request comes twice with one sequence number: the copy is dropped
+                    int seq = buf[8] * 256 + buf[9];
+                    if (req.dest_ip.ToString() == Tx.Ip && seq != _lastSnapshotSeq)
                     {
+                        _lastSnapshotSeq = seq;
                         Snapshot(Tx, req, buf[18], buf[19]);
                     }
                 }
@@ -326,6 +332,7 @@ namespace UnitStandIn
 
         static byte[] Render(Unit unit, int frame)
         {
+            lock (RenderLock)
             using (Bitmap bmp = new Bitmap(160, 90))
             using (Graphics g = Graphics.FromImage(bmp))
             using (Font font = new Font(FontFamily.GenericSansSerif, 10))
