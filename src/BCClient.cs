@@ -44,6 +44,7 @@ namespace BriroNia
             dictRespData = new Dictionary<string, Dictionary<string, string>>();
             if (!noQuery)
             {
+                Client.Bind(new IPEndPoint(IPAddress.Any, 0));
                 Thread qth = new Thread(Recv);
                 qth.IsBackground = true;
                 qth.Start();
@@ -81,9 +82,9 @@ namespace BriroNia
             }
 
             IPEndPoint ansep = new IPEndPoint(IPAddress.Any, 0);
-            try
+            while (Client != null)
             {
-                while (true)
+                try
                 {
                     if (Client.Poll(800000, SelectMode.SelectRead))
                     {
@@ -95,10 +96,10 @@ namespace BriroNia
                         SetRespData(ip, tag, resp);
                     }
                 }
-            }
-            catch(Exception ex)
-            {
-                Logger.ToLog(ex.ToString());
+                catch(Exception ex)
+                {
+                    Logger.ToLog(ex.ToString());
+                }
             }
         }
 

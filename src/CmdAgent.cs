@@ -55,11 +55,12 @@ namespace BriroNia
             {
                 TelnetConnection cnn = new TelnetConnection(target_ip, 25);
 
-                // The result of a constructor call is never null, so this branch does not run; a
-                // failing connection shows up as an exception instead.
-                if(cnn == null)
+                // The constructor swallows a failed connect, so a failing connection shows up
+                // here and is retried.
+                if(!cnn.IsConnected)
                 {
-                    Logger.ToLog(String.Format("{0} conn == null", target_ip));
+                    Logger.ToLog(String.Format("{0} not connected", target_ip));
+                    cnn.Close();
                     Thread.Sleep(1000);
                     continue;
                 }

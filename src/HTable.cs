@@ -116,22 +116,28 @@ namespace BriroNia
 
         /// <summary>
         /// When more than three messages are waiting, all of them are dropped before the new one is
-        /// added, and their callers then time out in Receive. The static queue has no locking.
+        /// added, and their callers then time out in Receive. The static queue is locked by each call.
         /// </summary>
         public static void SendQueMsg(QueMsg qmsg)
         {
-            if (_Que1.Count > 3)
+            lock (_Que1)
             {
-                Logger.ToLog("Que count > 3");
-                _Que1.Clear();
+                if (_Que1.Count > 3)
+                {
+                    Logger.ToLog("Que count > 3");
+                    _Que1.Clear();
+                }
+                _Que1.Enqueue(qmsg);
             }
-            _Que1.Enqueue(qmsg);
         }
         public static QueMsg FetchQueMsg()
         {
-            if (_Que1.Count > 0)
+            lock (_Que1)
             {
-                return _Que1.Dequeue();
+                if (_Que1.Count > 0)
+                {
+                    return _Que1.Dequeue();
+                }
             }
             return null;
         }

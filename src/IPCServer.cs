@@ -235,10 +235,16 @@ namespace BriroNia
                         QueMsg qm = new QueMsg(Encoding.Default.GetString(buf, 0, ret));
                         msg.RetQue.Enqueue(qm);
                     }
+                    else
+                    {
+                        // No reply: Receive then returns an empty string instead of waiting.
+                        msg.RetQue.Enqueue(null);
+                    }
                 }
                 catch (Exception ex)
                 {
                     Logger.ToLog(ex.ToString());
+                    msg.RetQue.Enqueue(null);
                     break;
                 }
             }

@@ -249,9 +249,9 @@ namespace BriroNia
         {
             DoConnect();
 
-            // Set even when the loop above ended because of termination rather than a successful
+            // Stays false when the loop above ended because of termination rather than a successful
             // connect.
-            _connection_alive = true;
+            _connection_alive = Client.Connected;
 
             byte[] bs = new byte[256];
             DateTime lastDT = DateTime.Now.AddMinutes(-1);
@@ -266,9 +266,13 @@ namespace BriroNia
                     if (Client.Poll(1000000, SelectMode.SelectRead))            // 一秒詢問一次, 等待
                     {
                         int nread = Client.Receive(bs);
-                        // The whole 256-byte buffer is decoded, so bytes past nread left over from
-                        // an earlier receive are included.
-                        string msg = Encoding.Default.GetString(bs);
+                        // Zero bytes after a readable poll: the device closed the link, so the
+                        // catch below drops it and the restart reconnects.
+                        if (nread == 0)
+                        {
+                            throw new SocketException((int)SocketError.ConnectionReset);
+                        }
+                        string msg = Encoding.Default.GetString(bs, 0, nread);
 
                         if (target_ip == DEBUG_TARGET_IP)
                         {
@@ -291,8 +295,7 @@ namespace BriroNia
                                     cInfo.Response = new List<byte>();
                                 }
 
-                                // Adds all 256 buffer bytes, not just the nread bytes received.
-                                cInfo.Response.AddRange(bs);
+                                cInfo.Response.AddRange(bs.Take(nread));
 
                                 cInfo.RespTime = DateTime.Now;
                                 RunOnceCommandDict[ckey] = cInfo;
@@ -303,8 +306,7 @@ namespace BriroNia
                         }
                         #endregion
 
-                        // Replies are matched by the last status command queued, not by the
-                        // command actually on the wire.
+                        // Replies are matched by the last status command sent.
                         if (LastSentCmd == "monitor_stat")
                         {
                             // Per-connection filters take priority; the static table is used only
@@ -350,7 +352,11 @@ namespace BriroNia
                     // command per loop.
                     if (qMsg.Count > 0)
                     {
-                        MsgStruct ms = qMsg.Dequeue();
+                        MsgStruct ms;
+                        lock (qMsg)
+                        {
+                            ms = qMsg.Dequeue();
+                        }
                         // 與上最後一個指令的後續指令下達時間要間隔超過2秒
                         int nSec = (int)DateTime.Now.Subtract(lastDT).TotalSeconds;
                         if (nSec < 2)
@@ -359,6 +365,10 @@ namespace BriroNia
                         }
 
                         lastCmd = ms.cmd;       //測出目標和最後下的指令
+                        if (ms.cmd == "monitor_get_inp" || ms.cmd == "monitor_stat")
+                        {
+                            LastSentCmd = ms.cmd;
+                        }
                         if (target_ip == DEBUG_TARGET_IP)
                         {
                             Logger.ToLog(string.Format("request: ip={0} cmd={1}({2})", target_ip, lastCmd, BitConverter.ToString(ms.bs_msg)));
@@ -377,18 +387,17 @@ namespace BriroNia
                 }
                 catch (Exception e)
                 {
-                    // Any socket or parse error ends the whole process with exit code -1.
+                    // Any socket or parse error drops this link; the restart below reconnects it.
                     _connection_alive = false;
                     Client = null;
 
                     ToLog(target_ip + ":" + e.ToString());
-                    Environment.Exit(-1);
                     break;
                 }
             }
 
-            // Reached only after termination; Start returns at once then, since _to_terminate is
-            // still set.
+            // Reached after termination, when Start returns at once, or after an error, when Start
+            // connects again.
             _onoff = MonitorOnOff.OFF;
             verify_datetime = DateTime.Now;
             Start();    // 自動restart it
@@ -403,20 +412,18 @@ namespace BriroNia
         }
 
         /// <summary>
-        /// Only the two status commands update LastSentCmd, so other commands leave reply parsing
-        /// unchanged.
+        /// Only the two status commands update LastSentCmd, when TProc sends them, so other
+        /// commands leave reply parsing unchanged.
         /// </summary>
         public void SendMessage(byte[] bs, string cmd = "")
         {
-            if (cmd == "monitor_get_inp" || cmd == "monitor_stat")
-            {
-                LastSentCmd = cmd;
-            }
-
             MsgStruct ms;
             ms.cmd = cmd;
             ms.bs_msg = bs;
-            qMsg.Enqueue(ms);
+            lock (qMsg)
+            {
+                qMsg.Enqueue(ms);
+            }
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace BriroNia
 
         public void Close()
         {
-            if (tcpSocket != null && tcpSocket.Connected)
+            if (tcpSocket != null)
                 tcpSocket.Close();
         }
 
@@ -59,52 +59,56 @@ namespace BriroNia
             int orgTimeOutMs = TimeOutMs;
             TimeOutMs = LoginTimeOutMs;
 
-            string s = Read();
-            if (s == null || s.Equals(string.Empty))
-                return string.Empty;
-
-            int cnt = 0;
-            // Gives up after about 7 reads; this is the only failure that throws rather than
-            // returning empty.
-            while (!s.TrimEnd().EndsWith(":"))
+            try
             {
-                if (cnt++ > 5)
-                    throw new Exception("Failed to connect : no login prompt");
+                string s = Read();
+                if (s == null || s.Equals(string.Empty))
+                    return string.Empty;
 
-                s = Read();
-            }
-
-            WriteLine(Username);
-
-            // With an empty password the password prompt is skipped, and the "#" check below
-            // starts from the login prompt text.
-            if (!Password.Equals(string.Empty))
-            {
-                cnt = 0;
-                s = Read();
+                int cnt = 0;
+                // Gives up after about 7 reads; this is the only failure that throws rather than
+                // returning empty.
                 while (!s.TrimEnd().EndsWith(":"))
+                {
+                    if (cnt++ > 5)
+                        throw new Exception("Failed to connect : no login prompt");
+
+                    s = Read();
+                }
+
+                WriteLine(Username);
+
+                // With an empty password the password prompt is skipped, and the "#" check below
+                // starts from the login prompt text.
+                if (!Password.Equals(string.Empty))
+                {
+                    cnt = 0;
+                    s = Read();
+                    while (!s.TrimEnd().EndsWith(":"))
+                    {
+                        if (cnt++ > 5)
+                            return string.Empty;
+
+                        s = Read();
+                    }
+                    WriteLine(Password);
+                }
+
+                cnt = 0;
+                while (!s.TrimEnd().EndsWith("#"))
                 {
                     if (cnt++ > 5)
                         return string.Empty;
 
                     s = Read();
                 }
-                WriteLine(Password);
+                return s;
             }
-
-            cnt = 0;
-            while (!s.TrimEnd().EndsWith("#"))
+            finally
             {
-                if (cnt++ > 5)
-                    return string.Empty;
-
-                s = Read();
+                // 恢復TimeOutMs
+                TimeOutMs = orgTimeOutMs;
             }
-
-            // 恢復TimeOutMs
-            TimeOutMs = orgTimeOutMs;
-
-            return s;
         }
 
         public void WriteLine(string cmd)
@@ -114,7 +118,7 @@ namespace BriroNia
         public void Write(string cmd)
         {
             if (tcpSocket == null || !tcpSocket.Connected) return;
-            byte[] buf = System.Text.Encoding.ASCII.GetBytes(cmd.Replace("\0xFF", "\0xFF\0xFF"));
+            byte[] buf = System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(cmd.Replace("\u00FF", "\u00FF\u00FF"));
             tcpSocket.GetStream().Write(buf, 0, buf.Length);
         }
 
@@ -148,7 +152,7 @@ namespace BriroNia
         {
             get
             {
-                return tcpSocket.Connected;
+                return tcpSocket != null && tcpSocket.Connected;
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BriroNia;
@@ -28,6 +30,12 @@ namespace BriroNia.Tests
         {
             Lan.Start();
             BCClient client = new BCClient("mac");
+            // Sent more than three seconds after the client was made, behind an empty datagram.
+            Thread.Sleep(3500);
+            using (UdpClient other = new UdpClient())
+            {
+                other.Send(new byte[0], 0, new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)client.Client.LocalEndPoint).Port));
+            }
             client.SendCommand("127.0.0.3", "mac");
             Assert.True(Lan.Until(() => client.GetRespData("127.0.0.3", "mac") == Lan.Units.Rx.Mac));
             Assert.Equal(string.Empty, client.GetRespData("127.0.0.3", "other"));
@@ -48,7 +56,31 @@ namespace BriroNia.Tests
 
             new CmdAgent("127.0.0.3", "date").Executex();
             Assert.True(Lan.Until(() => Lan.Printed("telnet: date")));
-            Assert.Equal(string.Empty, new TelnetConnection(string.Empty, 25).Login("a", "b", 10));
+            TelnetConnection none = new TelnetConnection(string.Empty, 25);
+            Assert.Equal(string.Empty, none.Login("a", "b", 10));
+            Assert.False(none.IsConnected);
+        }
+
+        [Fact]
+        public void TelnetCommandIsRetriedUntilTheUnitListens()
+        {
+            TcpListener late = new TcpListener(IPAddress.Parse("127.0.0.9"), 25);
+            new Thread(new CmdAgent("127.0.0.9", "late").Executex) { IsBackground = true }.Start();
+            Thread.Sleep(300);
+            late.Start();
+            try
+            {
+                Assert.True(Lan.Until(() => late.Pending()));
+                using (TcpClient unit = late.AcceptTcpClient())
+                {
+                    unit.ReceiveTimeout = 5000;
+                    Assert.Equal("late", new StreamReader(unit.GetStream()).ReadLine());
+                }
+            }
+            finally
+            {
+                late.Stop();
+            }
         }
 
         [Fact]
@@ -68,6 +100,10 @@ namespace BriroNia.Tests
                 Assert.True(Lan.Until(() => display.InputSource == "HDMI2"));
                 display.SendMessage("POWER OFF\r", "monitor_stat");
                 Assert.True(Lan.Until(() => display.IsMonitorOnOff == SoIPConnection.MonitorOnOff.OFF));
+                // Both queued at once: each reply is read as the query that was sent before it.
+                display.SendMessage("POWER ON\r", "monitor_stat");
+                display.SendMessage("INPUT HDMI3\r", "monitor_get_inp");
+                Assert.True(Lan.Until(() => display.IsMonitorOnOff == SoIPConnection.MonitorOnOff.ON && display.InputSource == "HDMI3"));
             }
             finally
             {
@@ -87,12 +123,34 @@ namespace BriroNia.Tests
             {
                 display.SendMessage("STATUS?\r");
                 Assert.True(Lan.Until(() => info.Response != null && Encoding.ASCII.GetString(info.Response.ToArray()).StartsWith("POWER=")));
+                Assert.DoesNotContain((byte)0, info.Response);
                 Assert.True(Lan.Until(() => info.State == 2));
                 Assert.True((DateTime.Now - info.ReqTime).TotalSeconds > 2);
             }
             finally
             {
                 display.ToTerminate = true;
+            }
+        }
+
+        [Fact]
+        public void DisplayLinkReconnectsAfterTheDeviceClosesIt()
+        {
+            TcpListener device = new TcpListener(IPAddress.Parse("127.0.0.9"), 6752);
+            device.Start();
+            SoIPConnection display = new SoIPConnection("127.0.0.1", "127.0.0.9");
+            display.Start();
+            try
+            {
+                Assert.True(Lan.Until(() => device.Pending()));
+                device.AcceptTcpClient().Close();
+                Assert.True(Lan.Until(() => device.Pending()));
+                device.AcceptTcpClient().Close();
+            }
+            finally
+            {
+                display.ToTerminate = true;
+                device.Stop();
             }
         }
 
@@ -114,6 +172,10 @@ namespace BriroNia.Tests
             QueMsg msg = new QueMsg("hello");
             msg.Send();
             Assert.Equal("echo:hello", msg.Receive());
+            // The server drops an empty frame and the link with it; the caller still gets an answer.
+            QueMsg empty = new QueMsg("");
+            empty.Send();
+            Assert.Equal(string.Empty, empty.Receive());
 
             client.Close();
             QueAgent.SendQueMsg(new QueMsg("after close"));
