@@ -383,9 +383,9 @@ namespace BriroNia
                     {
                         return false;
                     }
-                    // The packet is rejected only when both the command type and the opcode differ
-                    // from the KMU discover values; matching either one is enough to pass.
-                    if (packet_data.command_type != NET_PROTOCOL_CMDTYPE.CMDTYPE_TF6x0_OPERATION &&
+                    // The packet is rejected when the command type or the opcode differs from the
+                    // KMU discover values.
+                    if (packet_data.command_type != NET_PROTOCOL_CMDTYPE.CMDTYPE_TF6x0_OPERATION ||
                         packet_data.op_code != NET_PROTOCOL_OPCODE.OPCODE_TF6x0_DISCOVER_ANNOUNCE)
                     {
                         return false;
@@ -724,12 +724,13 @@ namespace BriroNia
                     CalculateChecksumValue = true,
                 };
 
-            // The name block is 15 bytes including the terminating zero. A name that encodes to 15
-            // bytes or more makes the copy or the terminator write throw.
+            // The name block is 15 bytes including the terminating zero, so a longer name is cut
+            // to its first 14 bytes.
             byte[] data = new byte[15];
             byte[] namedata = Encoding.Default.GetBytes(info.name);
-            Array.Copy(namedata, data, namedata.Length);
-            data[namedata.Length] = 0;
+            int name_len = Math.Min(namedata.Length, 14);
+            Array.Copy(namedata, data, name_len);
+            data[name_len] = 0;
 
             byte[] senddata = new byte[256];
             int data_len = CNETICF.FormatUpdateData(ref senddata, info.type_id, 15, data);

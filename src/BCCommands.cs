@@ -97,14 +97,19 @@ namespace BriroNia
         public string ast_device_status { get; set; }
 
         /// <summary>
-        /// If the property write throws, ReleaseMutex is skipped and the mutex stays held by this
-        /// thread.
+        /// If the property write throws, the mutex is still released before the exception goes on.
         /// </summary>
         public void SetValue(string k, string v)
         {
             mx.WaitOne();
-            this[k] = v;
-            mx.ReleaseMutex();
+            try
+            {
+                this[k] = v;
+            }
+            finally
+            {
+                mx.ReleaseMutex();
+            }
         }
         public void SetValue(KeyValuePair<string, string> kv)
         {
@@ -117,11 +122,17 @@ namespace BriroNia
         public void SetValueList(List<KeyValuePair<string,string>> list)
         {
             mx.WaitOne();
-            foreach (KeyValuePair<string, string> kv in list)
+            try
             {
-                this[kv.Key] = kv.Value;
+                foreach (KeyValuePair<string, string> kv in list)
+                {
+                    this[kv.Key] = kv.Value;
+                }
             }
-            mx.ReleaseMutex();
+            finally
+            {
+                mx.ReleaseMutex();
+            }
         }
     }
 

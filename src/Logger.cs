@@ -46,18 +46,21 @@ namespace BriroNia
 
         static Dictionary<String, System.Threading.Mutex> dictLogLock = new Dictionary<string,System.Threading.Mutex>();
         /// <summary>
-        /// The dictionary is not locked, so two threads asking for a new key at the same time can
-        /// race in Add.
+        /// The dictionary is locked, so two threads asking for a new key at the same time get the
+        /// same mutex.
         /// </summary>
         static System.Threading.Mutex GetLock(String k)
         {
-            if (dictLogLock.ContainsKey(k))
+            lock (dictLogLock)
             {
+                if (dictLogLock.ContainsKey(k))
+                {
+                    return dictLogLock[k];
+                }
+                System.Threading.Mutex mx = new System.Threading.Mutex();
+                dictLogLock.Add(k, mx);
                 return dictLogLock[k];
             }
-            System.Threading.Mutex mx = new System.Threading.Mutex();
-            dictLogLock.Add(k, mx);
-            return dictLogLock[k];
         }
 
         /// <summary>
@@ -100,13 +103,15 @@ namespace BriroNia
         }
         static void ToExceptionLog(String msg)
         {
-            // Passes the log folder path itself to StreamWriter as a file name.
+            // Writes log\exception_yyyyMMdd.log under the application folder.
             String folder = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "log");
 
             DateTime dt = DateTime.Now;
+            System.IO.Directory.CreateDirectory(folder);
+            String file = String.Format("exception_{0:d4}{1:d2}{2:d2}.log", dt.Year, dt.Month, dt.Day);
 
             using (System.IO.StreamWriter writer =
-                new System.IO.StreamWriter(folder, true, Encoding.UTF8))
+                new System.IO.StreamWriter(System.IO.Path.Combine(folder, file), true, Encoding.UTF8))
             {
                 writer.WriteLine(String.Format("{0:d2}:{1:d2}:{2:d2}.{3:d} {4}",
                     dt.Hour, dt.Minute, dt.Second, dt.Millisecond,

@@ -129,9 +129,8 @@ namespace BriroNia
                 foreach (DeviceAddress addr in allDevices[i].Addresses)
                 {
                     String curip = addr.Address.ToString();
-                    // Uses > 0, not >= 0, so a match at the very start of the address string is
-                    // missed; the address text may carry a prefix.
-                    if (curip.IndexOf(ip) > 0)
+                    // The address text carries its family in front, as "Internet 127.0.0.1".
+                    if (curip.EndsWith(" " + ip))
                     {
                         return allDevices[i];
                     }

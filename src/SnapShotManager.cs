@@ -90,7 +90,9 @@ namespace BriroNia {
         }
 
         public static void PushTx(NetInfo txNetInfo) {
-            qTxNetInfo.Enqueue(txNetInfo);
+            lock (qTxNetInfo) {
+                qTxNetInfo.Enqueue(txNetInfo);
+            }
         }
 
         public static void Stop() {
@@ -109,7 +111,10 @@ namespace BriroNia {
 
                 while (ExecutionFlag == 1) {
                     if (qTxNetInfo.Count > 0) {
-                        NetInfo txNetInfo = qTxNetInfo.Dequeue();
+                        NetInfo txNetInfo;
+                        lock (qTxNetInfo) {
+                            txNetInfo = qTxNetInfo.Dequeue();
+                        }
                         if (string.IsNullOrEmpty(txNetInfo.s_mac)) continue;
                         APManager.SendSnapshot(txNetInfo, FPS.Second, FPS.Count);
                     }
@@ -122,7 +127,7 @@ namespace BriroNia {
                 }
 
 
-                ExecutionFlag++;
+                Interlocked.Increment(ref ExecutionFlag);
             });
 
             Dictionary<string, BMPInfo> dictTxBMPInfo = new Dictionary<string, BMPInfo>();
@@ -146,6 +151,7 @@ namespace BriroNia {
 
 
                         byte[] buffer = packet.Ethernet.IpV4.Udp.Payload.ToArray();
+                        if (buffer.Length < 4) continue;
                         int sequenceNo = buffer[2] * 256 + buffer[3];
                         byte[] data = buffer.Skip(4).ToArray();
                         //first!
@@ -172,7 +178,7 @@ namespace BriroNia {
 
                 }
 
-                ExecutionFlag++;
+                Interlocked.Increment(ref ExecutionFlag);
             });
 
 

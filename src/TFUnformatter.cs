@@ -173,7 +173,7 @@ namespace BriroNia
 
 		public static void ExtractExtraSetting(int type_id, byte[] buf, ref AVExtraSetting setting)
 		{
-			if(buf[0]!=0 && buf[1]!=0 && buf[2]!=0xFF)
+			if(buf[0]!=0 || buf[1]!=0 || buf[2]!=0xFF)
 			{
 				return;	
 			}

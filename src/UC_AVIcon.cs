@@ -432,7 +432,8 @@ namespace BriroNia
         
         /// <summary>
         /// Shared by the button, label, control and checkbox clicks. The checkbox toggles itself,
-        /// so only the other senders flip it here.
+        /// and a UCMouseDown handler has already set it through SetFocus / ClearFocus, so only
+        /// the other senders flip it here, when no such handler is subscribed.
         /// </summary>
         private void checkBox1_Click(object sender, EventArgs e)
         {
@@ -442,7 +443,7 @@ namespace BriroNia
                 return;
             }
 
-            if (!(sender is CheckBox))
+            if (!(sender is CheckBox) && UCMouseDown == null)
             {
                 checkBox1.Checked = !checkBox1.Checked;
             }

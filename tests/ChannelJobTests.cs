@@ -202,6 +202,13 @@ namespace BriroNia.Tests
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Logger.ToLog(dir, "unit", line);
             Assert.Contains(line, File.ReadAllText(Path.Combine(dir, "log", "unit_" + day + ".log")));
+
+            // A folder that is a file fails; the failure goes to log\exception_<day>.log beside the program.
+            string exceptions = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", "exception_" + day + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(exceptions));
+            File.Delete(exceptions);
+            Logger.ToLog(Path.GetTempFileName(), "unit", line);
+            Assert.True(File.Exists(exceptions));
         }
     }
 }

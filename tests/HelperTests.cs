@@ -36,6 +36,14 @@ namespace BriroNia.Tests
             icon.btnIcon.PerformClick();
             Assert.Equal(1, clicks);
             Assert.True(icon.IsChecked);
+
+            // A left press selects the icon through a mouse-down handler; the click that follows keeps it.
+            UC_AVIcon pressed = new UC_AVIcon();
+            pressed.UCMouseDown += (s, e) => { };
+            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(pressed.btnIcon, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+            pressed.btnIcon.PerformClick();
+            Assert.True(pressed.IsFocused && pressed.IsChecked);
         }
 
         [Fact]
@@ -93,6 +101,14 @@ namespace BriroNia.Tests
                 new KeyValuePair<string, string>("status", "0"), new KeyValuePair<string, string>("status", "1") });
             Assert.Equal(new object[] { "TX-1", "127.0.0.2", "1" }, new[] { info["name"], info["ip"], info["status"] });
             Assert.Throws<NullReferenceException>(() => info["nothing"]);
+
+            // A key that names no property throws, and leaves the lock free for other threads.
+            Assert.Throws<NullReferenceException>(() => info.SetValue("nothing", "x"));
+            Assert.Throws<NullReferenceException>(() => info.SetValueList(new List<KeyValuePair<string, string>> {
+                new KeyValuePair<string, string>("nothing", "x") }));
+            System.Threading.Thread other = new System.Threading.Thread(() => info.SetValue("name", "TX-2")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(2000));
         }
 
         [Fact]

@@ -116,7 +116,9 @@ namespace BriroNia.Tests
             Assert.False(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, op, announce, msg, "127.0.0.255"), false));
             Assert.False(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, op, announce, msg, "255.255.255.255", 1000, 1001), false));
             Assert.False(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, TX, ECHO, msg, "255.255.255.255"), false));
-            Assert.True(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, TX, announce, msg, "255.255.255.255", 1000, 48689), false));
+            Assert.False(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, op, ECHO, msg, "255.255.255.255"), false));
+            Assert.False(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, TX, announce, msg, "255.255.255.255"), false));
+            Assert.True(APManager.ProcessDiscoveryPacket(Reply(CNETICF.ID_TX, op, announce, msg, "255.255.255.255", 1000, 48689), false));
 
             AVInfo kmu = (AVInfo)APManager.slTx["00:20:FE:00:00:71"];
             Assert.Equal(new[] { "127.0.0.77", "0105" }, new[] { kmu.ip, kmu.version });

@@ -86,6 +86,10 @@ namespace BriroNia.Tests
             Assert.True(Lan.Until(() => APManager.htTxSetting.Contains(tx.mac)));
             Assert.Equal(57600, APManager.GetBaudrate(((AVExtraSetting)APManager.htTxSetting[tx.mac]).baudrate));
 
+            tx.name = "TX-RENAMED-TOO-LONG";
+            APManager.UpdateMachineName(tx);
+            Assert.True(Lan.Until(() => Lan.Units.Tx.Name == "TX-RENAMED-TOO"));
+
             tx.name = old_name;
             APManager.UpdateMachineName(tx);
             APManager.UpdateBaudrate(tx, 2);
@@ -171,9 +175,17 @@ namespace BriroNia.Tests
         public void SnapshotsArriveWholeAndStopTellsTheTransmitters()
         {
             AVInfo tx = Lan.Tx();
+            Assert.Null(PCapManager.GetIFDevByIP("27.0.0.1"));
             SnapShotManager.Init("127.0.0.1");
-            SnapShotManager.PushTx(new NetInfo(tx.ip, tx.mac));
+            Assert.Equal("lo", ((LivePacketDevice)PCapManager.PCapDevice).Name);
             SnapShotManager.Start();
+            // A datagram too short to carry a sequence number is passed over.
+            using (System.Net.Sockets.UdpClient shorter = new System.Net.Sockets.UdpClient())
+            {
+                shorter.Send(new byte[2], 2, "127.0.0.1", 7777);
+            }
+            Thread.Sleep(300);
+            SnapShotManager.PushTx(new NetInfo(tx.ip, tx.mac));
             SnapShot shot = null;
             bool got = Lan.Until(() => (shot = SnapShotManager.FetchNextSnapShot()) != null, 8000);
             SnapShotManager.Stop();
