@@ -389,6 +389,10 @@ namespace BriroNia
                 {
                     // Any socket or parse error drops this link; the restart below reconnects it.
                     _connection_alive = false;
+                    if (Client != null)
+                    {
+                        Client.Close();
+                    }
                     Client = null;
 
                     ToLog(target_ip + ":" + e.ToString());
