@@ -57,7 +57,7 @@ namespace BriroNia
             byte[] buffer = new byte[1];
             int ret = 0;
             int bufferIndex = startIndex;
-            bool b = false;
+            bool complete = false;
 
             while (true)
             {
@@ -74,7 +74,7 @@ namespace BriroNia
                     buf[bufferIndex++] = buffer[0];
                     if (ret == len)
                     {
-                        b = true;
+                        complete = true;
                         break;
                     }
                     if (!readFlag)
@@ -88,7 +88,7 @@ namespace BriroNia
                     return -1;
                 }
             }
-            if (!b)
+            if (!complete)
             {
                 return 0;
             }

@@ -20,7 +20,7 @@ namespace BriroNia
 
                 DateTime dt = DateTime.Now;
                 // Example: 5 March 2024 gives the file name 20240305.log.
-                String suffiix = String.Format("{0:d4}{1:d2}{2:d2}.log", dt.Year, dt.Month, dt.Day);
+                String logFile = String.Format("{0:d4}{1:d2}{2:d2}.log", dt.Year, dt.Month, dt.Day);
 
                 String logFolder= System.IO.Path.Combine(logPath, "AccessControl\\log");
                 if (!System.IO.Directory.Exists(logFolder))
@@ -28,9 +28,9 @@ namespace BriroNia
                     System.IO.Directory.CreateDirectory(logFolder);
                 }
 
-                suffiix = System.IO.Path.Combine(logFolder, suffiix);
+                logFile = System.IO.Path.Combine(logFolder, logFile);
                 using (System.IO.StreamWriter writer =
-                    new System.IO.StreamWriter(suffiix, true, Encoding.UTF8))
+                    new System.IO.StreamWriter(logFile, true, Encoding.UTF8))
                 {
                     writer.WriteLine(String.Format("{0:d2}:{1:d2}:{2:d2}.{3:d} {4}",
                         dt.Hour, dt.Minute, dt.Second, dt.Millisecond,
@@ -75,17 +75,17 @@ namespace BriroNia
                 mx.WaitOne();
 
                 DateTime dt = DateTime.Now;
-                String suffiix = String.Format("{0}_{1:d4}{2:d2}{3:d2}.log", filePrefix, dt.Year, dt.Month, dt.Day);
+                String logFile = String.Format("{0}_{1:d4}{2:d2}{3:d2}.log", filePrefix, dt.Year, dt.Month, dt.Day);
 
                 String folder = System.IO.Path.Combine(logPath, "log");
                 if (!System.IO.Directory.Exists(folder))
                 {
                     System.IO.Directory.CreateDirectory(folder);
                 }
-                suffiix = System.IO.Path.Combine(folder, suffiix);
+                logFile = System.IO.Path.Combine(folder, logFile);
 
                 using (System.IO.StreamWriter writer =
-                    new System.IO.StreamWriter(suffiix, true, Encoding.UTF8))
+                    new System.IO.StreamWriter(logFile, true, Encoding.UTF8))
                 {
                     writer.WriteLine(String.Format("{0:d2}:{1:d2}:{2:d2}.{3:d} {4}",
                         dt.Hour, dt.Minute, dt.Second, dt.Millisecond,

@@ -29,7 +29,7 @@ namespace BriroNia
         public static string GetMacAddressString(string if_id)
         {
             NetworkInterface[] ifaces = NetworkInterface.GetAllNetworkInterfaces();
-            String[] mac_bat = new String[6];
+            String[] mac_octets = new String[6];
             foreach (NetworkInterface iface in ifaces)
             {
                 if (if_id.IndexOf(iface.Id) >= 0)
@@ -37,12 +37,12 @@ namespace BriroNia
                     byte[] bs = iface.GetPhysicalAddress().GetAddressBytes();
                     for(int i = 0; i < bs.Length; i++)
                     {
-                        mac_bat[i] = String.Format("{0:X2}", bs[i]);
+                        mac_octets[i] = String.Format("{0:X2}", bs[i]);
                     }
                     break;
                 }
             }
-            return String.Join(":", mac_bat);
+            return String.Join(":", mac_octets);
         }
         /// <summary>
         /// Throws when fewer than four bytes remain after startIndex.

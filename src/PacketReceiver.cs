@@ -116,21 +116,21 @@ namespace BriroNia
         int ProcessFilterPacket(Packet packet)
         {
             //check filter
-            UInt32 from_n=packet.Ethernet.IpV4.Source.ToValue();
-            UInt32 from_u=packet.Ethernet.IpV4.Destination.ToValue();
+            UInt32 source_addr=packet.Ethernet.IpV4.Source.ToValue();
+            UInt32 dest_addr=packet.Ethernet.IpV4.Destination.ToValue();
 
             UInt16 sp = packet.Ethernet.IpV4.Udp.SourcePort;
             UInt16 dp = packet.Ethernet.IpV4.Udp.DestinationPort;
 
             for (int j = 0; j < _alGrepperList.Count; j++) {
-                PacketGrepper tgrepper = (PacketGrepper)_alGrepperList[j];
-                IPAddress[] tmp_host_filter_array = tgrepper.HostsToFilter.ToArray();
-                ushort[] tmp_port_filter_array=tgrepper.PortsToFilter.ToArray();
+                PacketGrepper grepper = (PacketGrepper)_alGrepperList[j];
+                IPAddress[] tmp_host_filter_array = grepper.HostsToFilter.ToArray();
+                ushort[] tmp_port_filter_array=grepper.PortsToFilter.ToArray();
 
                 if (tmp_host_filter_array.Length == 0 && tmp_port_filter_array.Length == 0)
                     continue;
 
-                PacketProcessDelegate handler = tgrepper.PacketHandler;
+                PacketProcessDelegate handler = grepper.PacketHandler;
 
                 //check host filters
                 bool host_check = false;
@@ -138,7 +138,7 @@ namespace BriroNia
                     host_check = true;
                 for (int i = 0; i < tmp_host_filter_array.Length; i++) {
                     uint bound_host = (uint)System.Net.IPAddress.HostToNetworkOrder((int)tmp_host_filter_array[i].Address);
-                    if (bound_host == from_n || bound_host == from_u) {
+                    if (bound_host == source_addr || bound_host == dest_addr) {
                         host_check= true;
                         break;
                     }
@@ -162,7 +162,7 @@ namespace BriroNia
                     if (handler != null)
                         handler(packet);
                     else
-                        tgrepper.RecvQueue.Enqueue(packet);
+                        grepper.RecvQueue.Enqueue(packet);
                 }
 
 
@@ -181,8 +181,8 @@ namespace BriroNia
                     continue;
                 }
                 Packet packet;
-                var fret=_pcomm.ReceivePacket(out packet);
-                if (fret != PacketCommunicatorReceiveResult.Ok)
+                var result=_pcomm.ReceivePacket(out packet);
+                if (result != PacketCommunicatorReceiveResult.Ok)
                 {
                     continue;
                 }

@@ -121,9 +121,9 @@ namespace BriroNia {
                     Thread.Sleep(10);
                 }
 
-                foreach (AVInfo ii in AV950.slTxList.Values) {
-                    if (ii.mac == "") continue;
-                    APManager.SendSnapshot(ii, 1, 0);
+                foreach (AVInfo txInfo in AV950.slTxList.Values) {
+                    if (txInfo.mac == "") continue;
+                    APManager.SendSnapshot(txInfo, 1, 0);
                 }
 
 
@@ -186,20 +186,20 @@ namespace BriroNia {
 
         public static SnapShot FetchNextSnapShot() {
             if (qSnapShot.Count > 0) {
-                SnapShot i = null;
+                SnapShot snapshot = null;
                 bool lockTaken = false;
                 try {
                     Monitor.TryEnter(SnapShotQueue.lockObject, new TimeSpan(0, 0, 2), ref lockTaken);
                     if (!lockTaken) {
                         throw new TimeoutException();
                     }
-                    i = qSnapShot.Dequeue();
+                    snapshot = qSnapShot.Dequeue();
                 }
                 finally {
                     if (lockTaken)
                         Monitor.Exit(SnapShotQueue.lockObject);
                 }
-                return i;
+                return snapshot;
             }
             else {
                 return null;
