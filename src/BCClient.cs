@@ -53,7 +53,7 @@ namespace BriroNia
 
         public void SendCommand(string ip, string cmd)
         {
-            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(ip), 48689);
+            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(ip), NetUtil.CMD_PORT);
             byte[] arrCmd = Encoding.Default.GetBytes(cmd);
 
             try{
