@@ -31,8 +31,7 @@ namespace BriroNia
         {
             IPAddress ip = IPAddress.Parse(target_ip);
             Byte[] bs = Encoding.Default.GetBytes(cmd);
-            int s = bs.Length;
-            AV950.ExecuteShellCommand(ip.GetAddressBytes(), bs, s, 4);
+            AV950.ExecuteShellCommand(ip.GetAddressBytes(), bs, bs.Length, 4);
         }
         public void BCClientExecute()
         {

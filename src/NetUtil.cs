@@ -49,8 +49,7 @@ namespace BriroNia
         /// </summary>
         public static bool CheckHeader(byte[] bs, int startIndex)
         {
-            int bufferIndex = startIndex;
-            String header_value = Encoding.Default.GetString(bs, bufferIndex, 4);
+            String header_value = Encoding.Default.GetString(bs, startIndex, 4);
             if (header_value != "AV9z")
             {
                 return false;

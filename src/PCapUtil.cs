@@ -398,7 +398,7 @@ namespace BriroNia
             // The device type character is at offset 14; 'T' marks a transmitter.
             int dataIndex = getIndex(14001);
 
-            if (rawData[dataIndex] == (byte)t)
+            if (rawData[dataIndex] == t)
             {
                 return true;
             }
@@ -424,7 +424,7 @@ namespace BriroNia
             int actrlIndex = getIndex(16004);
             // An access server has bits 0x80 and 0x01 set; the 0x40 bit then tells a slave (set)
             // from a master (clear).
-            if((byte)(this.rawData[actrlIndex + 3] & 0x81) == 0x81)
+            if((this.rawData[actrlIndex + 3] & 0x81) == 0x81)
             {
                 return true;
             }
@@ -441,7 +441,7 @@ namespace BriroNia
                 return false;
             }
             int actrlIndex = getIndex(16004);
-            if ((byte)(this.rawData[actrlIndex + 3] & 0xc1) == 0x81)
+            if ((this.rawData[actrlIndex + 3] & 0xc1) == 0x81)
             {
                 return true;
             }
@@ -458,7 +458,7 @@ namespace BriroNia
                 return false;
             }
             int actrlIndex = getIndex(16004);
-            if ((byte)(this.rawData[actrlIndex + 3] & 0xc1) == 0xc1)
+            if ((this.rawData[actrlIndex + 3] & 0xc1) == 0xc1)
             {
                 return true;
             }

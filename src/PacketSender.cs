@@ -96,15 +96,13 @@ namespace BriroNia
                 Data= new Datagram(pkt.msg),
             };
 
-            PacketBuilder builder;
-            builder = new PacketBuilder(
+            PacketBuilder builder = new PacketBuilder(
                         ethernetLayer,
                         ip,
                         udp,
                         payload);
 
-            Packet packet = builder.Build(DateTime.Now);
-            return packet;
+            return builder.Build(DateTime.Now);
         }
 
 

@@ -77,7 +77,7 @@ namespace BriroNia {
             InitPacketCapture(localIP);
             qTxNetInfo = new Queue<NetInfo>();
             qSnapShot = new SnapShotQueue();
-            if (FPS == null) FPS = new FramesPerSecond() { };
+            if (FPS == null) FPS = new FramesPerSecond();
         }
 
         public static void InitPacketCapture(string localIP) {

@@ -180,8 +180,7 @@ namespace BriroNia
 
             int i = 3;
 
-            int cur = 0;
-            cur = i + 12;
+            int cur = i + 12;
             setting.gateway = string.Format("{0:d}.{1:d}.{2:d}.{3:d}", buf[cur], buf[cur + 1], buf[cur + 2], buf[cur + 3]);
             cur += 4;
             setting.netmask = string.Format("{0:d}.{1:d}.{2:d}.{3:d}", buf[cur], buf[cur + 1], buf[cur + 2], buf[cur + 3]);

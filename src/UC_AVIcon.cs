@@ -312,7 +312,7 @@ namespace BriroNia
                 {
                     if (e.Button == MouseButtons.Left)
                     {
-                        if (this.IsFocused == true)
+                        if (this.IsFocused)
                         {
                             this.ClearFocus();
                         }
